@@ -1,0 +1,35 @@
+/*
+ * After the scene registry wakes, this builds the aquarium geometry once when the test setting is
+ * on; a non-null T102.F116 skips it, and a failure is logged rather than thrown.
+ */
+using System;
+using HarmonyLib;
+using UnityEngine;
+
+namespace ChillFishing;
+
+[HarmonyPatch(typeof(ZNetScene), "Awake")]
+internal static class AquariumGeometryPatch
+{
+    [HarmonyPostfix]
+    private static void Postfix(ZNetScene __instance)
+    {
+        if (!ChillFishingPlugin.EnableAquariumTest.Value)
+        {
+            return;
+        }
+        
+        if (T102.F116 != null)
+        {
+            return;
+        }
+        try
+        {
+            T102.BuildGeometryAndRegister(__instance);
+        }
+        catch (Exception ex)
+        {
+            ZLog.LogError($"[ChillFishing] Aquarium build failed (geometry stage): {ex}");
+        }
+    }
+}

@@ -1,0 +1,20 @@
+/*
+ * Adds a T65 component to each player as it wakes, checking first so that a player never gets a
+ * second one.
+ */
+using HarmonyLib;
+using UnityEngine;
+
+namespace ChillFishing
+{
+    [HarmonyPatch(typeof(Player), "Awake")]
+    internal static class PlayerAwakePatch
+    {
+        [HarmonyPostfix]
+        private static void Postfix(Player __instance)
+        {
+            if (__instance.GetComponent<T65>() == null)
+                __instance.gameObject.AddComponent<T65>();
+        }
+    }
+}
