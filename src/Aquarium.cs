@@ -12,11 +12,11 @@ namespace ChillFishing
     [HarmonyPostfix]
     static void Postfix(ZNetScene __instance)
     {
-      if (!Mod.AquaOn.Value)
+      if (!ChillFishingPlugin.EnableAquariumTest.Value)
         return;
-      if (AquaBuilder.Root != null)
+      if (T102.aquariumPrefab != null)
         return; // already built
-      try { AquaBuilder.BuildGeo(__instance); }
+      try { T102.BuildGeometryAndRegister(__instance); }
       catch (Exception e) { ZLog.LogError("[ChillFishing] Aquarium build failed (geometry stage): " + e); }
     }
   }
@@ -52,17 +52,17 @@ namespace ChillFishing
     [HarmonyPostfix]
     static void Postfix(ObjectDB __instance)
     {
-      if (!Mod.AquaOn.Value)
+      if (!ChillFishingPlugin.EnableAquariumTest.Value)
         return;
-      if (AquaBuilder.Root == null)
+      if (T102.aquariumPrefab == null)
         return; // geometry didn't build, don't add a recipe without its prefab
-      if (AquaBuilder.RecipeDone)
+      if (T102.registered)
         return; // ObjectDB.Awake can run more than once
       try
       {
-        AquaBuilder.AddRecipe(__instance);
+        T102.ApplyRecipeAndRegisterInHammer(__instance);
         LangPatch.Apply(Localization.instance, Localization.instance.GetSelectedLanguage());
-        AquaBuilder.RecipeDone = true;
+        T102.registered = true;
       }
       catch (Exception e) { ZLog.LogError("[ChillFishing] Aquarium build failed (recipe/hammer stage): " + e); }
     }

@@ -1,6 +1,6 @@
 /*
  * After the scene registry wakes, this builds the aquarium geometry once when the test setting is
- * on; a non-null T102.F116 skips it, and a failure is logged rather than thrown.
+ * on; a non-null T102.aquariumPrefab skips it, and a failure is logged rather than thrown.
  */
 using System;
 using HarmonyLib;
@@ -19,7 +19,7 @@ internal static class AquariumGeometryPatch
             return;
         }
         
-        if (T102.F116 != null)
+        if (T102.aquariumPrefab != null)
         {
             return;
         }

@@ -1,6 +1,6 @@
 /*
  * After the item database wakes, this adds the aquarium recipe and hammer entry only if geometry
- * set T102.F116 and T102.F117 is still false.
+ * set T102.aquariumPrefab and T102.registered is still false.
  */
 using System;
 using HarmonyLib;
@@ -19,11 +19,11 @@ internal static class AquariumRecipePatch
             return;
         }
         
-        if (T102.F116 == null)
+        if (T102.aquariumPrefab == null)
         {
             return;
         }
-        if (T102.F117)
+        if (T102.registered)
         {
             return;
         }
@@ -32,7 +32,7 @@ internal static class AquariumRecipePatch
             T102.ApplyRecipeAndRegisterInHammer(__instance);
             // Set only after success, so a throw leaves it false and the next ObjectDB Awake
             // retries.
-            T102.F117 = true;
+            T102.registered = true;
         }
         catch (Exception ex)
         {

@@ -226,7 +226,7 @@ namespace ChillFishing
             // A null set means no progression gate, and the biome check below then lets every
             // biome through.
             HashSet<Heightmap.Biome> unlocked = ChillFishingPlugin.UseBossProgression.Value ? GetUnlockedBiomes() : null;
-            foreach (KeyValuePair<GameObject, Heightmap.Biome> entry in T6.F10)
+            foreach (KeyValuePair<GameObject, Heightmap.Biome> entry in SpawnSystemFishIndexPatch.PrefabNativeBiome)
             {
                 GameObject prefab = entry.Key;
                 Heightmap.Biome biome = entry.Value;

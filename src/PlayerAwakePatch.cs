@@ -1,5 +1,5 @@
 /*
- * Adds a T65 component to each player as it wakes, checking first so that a player never gets a
+ * Adds a SitRodPoseFixer component to each player as it wakes, checking first so that a player never gets a
  * second one.
  */
 using HarmonyLib;
@@ -13,8 +13,8 @@ namespace ChillFishing
         [HarmonyPostfix]
         private static void Postfix(Player __instance)
         {
-            if (__instance.GetComponent<T65>() == null)
-                __instance.gameObject.AddComponent<T65>();
+            if (__instance.GetComponent<SitRodPoseFixer>() == null)
+                __instance.gameObject.AddComponent<SitRodPoseFixer>();
         }
     }
 }

@@ -1,7 +1,7 @@
 /*
  * Loads the plugin's settings, applies every Harmony patch in this assembly, and runs a per-frame
- * driver that ticks the sitting and rod-pose helpers every frame and the float-area spawner on a
- * fixed interval. The patches here replace the bait check with a random real-bite roll, scale
+ * driver that ticks the pull-tension limiter and the sustained pull every frame, and the bite-count
+ * prune and the float-area spawner on a fixed interval. The patches here replace the bait check with a random real-bite roll, scale
  * float range and nibble force, filter fishing messages, and rescale each fish's swim range, hook
  * chance and depth band as it wakes. Two wake-time scans fill a shared map from fish prefab to one
  * native biome: spawn-system entries are indexed by their biome mask, and fish prefabs found only
@@ -274,13 +274,13 @@ namespace ChillFishing
         }
 
         /// <summary>
-        /// The sit and pose helpers tick every frame. The registry prune and the spawner run only
-        /// once per IndependentSpawnTickInterval.
+        /// The pull-tension limiter and the sustained pull tick every frame. The bite-count prune and
+        /// the float-area spawner run only once per IndependentSpawnTickInterval.
         /// </summary>
         private void Update()
         {
-            FishingSitKeeper.Tick();
-            FishingRodPoseFix.Tick();
+            ContinuousPullLimiter.Tick();
+            SustainedPull.Tick();
             _independentTickTimer += Time.deltaTime;
             // With the default of 2 seconds, this returns early on every frame until about 2
             // seconds have accumulated. A value of 0 or less lets the spawner run every frame.
@@ -288,10 +288,10 @@ namespace ChillFishing
             // The timer resets to zero rather than subtracting the interval, so any overshoot from
             // a long frame is dropped and ticks drift slightly later than an exact 2-second grid.
             _independentTickTimer = 0f;
-            // Pruning runs first, so the spawner works on a registry that has already had its
-            // stale entries removed this tick.
-            IndependentFishRegistry.Prune();
-            IndependentFishSpawner.Tick();
+            // Pruning the bite counts of destroyed floats runs first, then the spawner tops up the
+            // fish around each active float.
+            BiteThrottle.Prune();
+            FishSwarmController.Tick();
         }
 
         /// <summary>

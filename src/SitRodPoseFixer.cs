@@ -1,7 +1,7 @@
 /*
  * Each frame after animation, this overrides the local player's eight arm bone rotations with a
  * fixed seated pose while they sit holding a rod, and layers a looping reel motion on top while
- * T47.F50 is set. LateUpdate decides whether the pose applies and fades a blend weight toward it.
+ * KeepSittingPatch.BlockHeld is set. LateUpdate decides whether the pose applies and fades a blend weight toward it.
  * It resolves the bones once by name under the animator, then writes local rotations from the
  * precomputed pose and pull-delta tables. ApplyOffset then nudges single arm bones in world space
  * from ground or ship angle tables. Static fields initialize in textual order, so the source
@@ -194,7 +194,7 @@ internal class SitRodPoseFixer : MonoBehaviour
         // A failed bone lookup leaves bones null and is retried next frame.
         if (blend <= 0f || bones == null && !TryResolveBones())
             return;
-        var isPulling = isValid && T47.F50;
+        var isPulling = isValid && KeepSittingPatch.BlockHeld;
         // A pull starting from rest sets the phase to 16/21 ≈ 0.762, which lands on PullCurve[16]
         // = 0, so reeling starts with no delta.
         if (isPulling && pullBlend <= 0f)
@@ -251,7 +251,7 @@ internal class SitRodPoseFixer : MonoBehaviour
     private static bool IsSittingWithRod(Player p)
     {
         return ((Character)p).IsSitting() && ((Character)p).IsAttached() && !((Character)p).InBed() &&
-               p.GetDoodadController() == null && !((Character)p).InAttack() && T47.M48(p);
+               p.GetDoodadController() == null && !((Character)p).InAttack() && KeepSittingPatch.IsHoldingFishingRod(p);
     }
 
     private bool TryResolveBones()

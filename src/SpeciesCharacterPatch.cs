@@ -59,7 +59,7 @@ namespace ChillFishing
         /// </summary>
         private static int GetTier(string instanceName)
         {
-            foreach (KeyValuePair<GameObject, Heightmap.Biome> entry in T6.F10)
+            foreach (KeyValuePair<GameObject, Heightmap.Biome> entry in SpawnSystemFishIndexPatch.PrefabNativeBiome)
             {
                 if (!instanceName.StartsWith(entry.Key.name)) continue;
 
