@@ -1,5 +1,7 @@
 // Loads the plug-in once per test run through the stand-in loader, in a game folder whose config
 // file holds a few stored values, and keeps what the start printed.
+global using Object = UnityEngine.Object;
+global using Random = UnityEngine.Random;
 using System.Reflection;
 using BepInEx;
 using ChillFishing;
@@ -35,7 +37,7 @@ public sealed class PluginFixture
         ConfigPath = Path.Combine(GameFolder, "BepInEx", "config", ChillFishingPlugin.PluginGUID + ".cfg");
         Directory.CreateDirectory(Path.GetDirectoryName(ConfigPath)!);
         File.WriteAllText(ConfigPath, StoredConfig);
-        UnityEngine.Random.InitState(7);
+        Random.InitState(7);
         StartLog = Capture(() => Plugins = PluginLoader.Load(typeof(ChillFishingPlugin).Assembly, GameFolder));
         // Keep the float-area spawner idle unless a test asks for fish.
         ChillFishingPlugin.IndependentSpawnTargetCount.Value = 0;
