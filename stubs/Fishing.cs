@@ -248,6 +248,8 @@ public class ZoneSystem : MonoBehaviour
 
     public void SetGlobalKey(string name) => m_globalKeys.Add(name);
 
+    public void RemoveGlobalKey(string name) => m_globalKeys.Remove(name);
+
     public bool GetGlobalKey(string name) => m_globalKeys.Contains(name);
 
     public bool GetSolidHeight(Vector3 p, out float height, int heightMargin = 1000)

@@ -22,6 +22,10 @@ public sealed class PluginFixture
     public const string StoredConfig = """
         [A_Bait]
         RealBiteChance = often
+        [K_Debug]
+        DebugLogging = true
+        [M_Experimental]
+        EnableAquariumTest = false
         [B_Safety]
         BaseHookChanceValue = 0.175
         MaxDepthMultiplier = 1.25
@@ -39,6 +43,12 @@ public sealed class PluginFixture
         File.WriteAllText(ConfigPath, StoredConfig);
         Random.InitState(7);
         StartLog = Capture(() => Plugins = PluginLoader.Load(typeof(ChillFishingPlugin).Assembly, GameFolder));
+        StartWeights = new(ChillFishingPlugin.ParsedBiomeWeights);
+        StartCaps = new(ChillFishingPlugin.ParsedSpeciesCapOverrides);
+        // The world loads with debug logging on and the aquarium off; tests switch them as needed.
+        WorldLog = Capture(World.Load);
+        ChillFishingPlugin.DebugLogging.Value = false;
+        ChillFishingPlugin.EnableAquariumTest.Value = true;
         // Keep the float-area spawner idle unless a test asks for fish.
         ChillFishingPlugin.IndependentSpawnTargetCount.Value = 0;
     }
@@ -46,6 +56,9 @@ public sealed class PluginFixture
     public string GameFolder { get; }
     public string ConfigPath { get; }
     public string StartLog { get; }
+    public string WorldLog { get; }
+    public Dictionary<Heightmap.Biome, float> StartWeights { get; }
+    public Dictionary<string, int> StartCaps { get; }
     public IReadOnlyList<BaseUnityPlugin> Plugins { get; private set; } = [];
 
     /// <summary>

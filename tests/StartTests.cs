@@ -23,9 +23,9 @@ public class StartTests(PluginFixture plugin)
         Assert.Contains("KeepSittingWhileFishing = true", file);
 
         Assert.Equal(new Dictionary<Heightmap.Biome, float> { [Heightmap.Biome.Ocean] = 9.5f, [Heightmap.Biome.Swamp] = 2.5f },
-            ChillFishingPlugin.ParsedBiomeWeights);
+            plugin.StartWeights);
         Assert.Contains("Meadows missing from parsed weights", plugin.StartLog);
-        Assert.Equal(new Dictionary<string, int> { ["Fish2"] = 3 }, ChillFishingPlugin.ParsedSpeciesCapOverrides);
+        Assert.Equal(new Dictionary<string, int> { ["Fish2"] = 3 }, plugin.StartCaps);
 
         var patchMethods = typeof(ChillFishingPlugin).Assembly.GetTypes()
             .Where(t => t.GetCustomAttributes<HarmonyPatch>().Any())
