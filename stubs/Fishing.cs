@@ -128,7 +128,7 @@ public class FishingFloat : MonoBehaviour
     public float m_breakDistance = 15f;
     public string m_bait = "FishingBait";
     public bool m_inWater;
-    internal Fish m_catch;
+    public Fish m_catch;
 
     private void Awake()
     {
