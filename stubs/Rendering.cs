@@ -201,7 +201,33 @@ namespace UnityEngine
         }
     }
 
-    public class Animator : Component
+    /// <summary>
+    /// Plays one still clip: each frame it writes back the rotations the bones under it had on
+    /// its first frame, before LateUpdate runs.
+    /// </summary>
+    public class Animator : MonoBehaviour
     {
+        private readonly List<(Transform Bone, Quaternion Rotation)> clip = new List<(Transform, Quaternion)>();
+        private bool recorded;
+
+        private void Update()
+        {
+            if (!recorded)
+            {
+                Record(transform);
+                recorded = true;
+            }
+            foreach (var (bone, rotation) in clip)
+                bone.localRotation = rotation;
+        }
+
+        private void Record(Transform parent)
+        {
+            foreach (Transform bone in parent)
+            {
+                clip.Add((bone, bone.localRotation));
+                Record(bone);
+            }
+        }
     }
 }
