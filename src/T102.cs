@@ -902,8 +902,8 @@ namespace ChillFishing
             zSyncTransform.m_syncRotation = true;
 
             Piece piece = container.AddComponent<Piece>();
-            piece.m_name = "Aquarium";
-            piece.m_description = "Holds a single fish.";
+            piece.m_name = "$chillfishing_aquarium";
+            piece.m_description = "$chillfishing_aquarium_desc";
             piece.m_category = Piece.PieceCategory.Misc;
             piece.m_groundPiece = false;
 
@@ -930,7 +930,7 @@ namespace ChillFishing
             }
 
             Container containerComponent = container.AddComponent<Container>();
-            containerComponent.m_name = "Aquarium";
+            containerComponent.m_name = "$chillfishing_aquarium";
             containerComponent.m_width = 1;
             containerComponent.m_height = 1;
             containerComponent.m_privacy = Container.PrivacySetting.Public;
