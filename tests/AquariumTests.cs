@@ -23,7 +23,7 @@ public class AquariumTests
             ChillFishingPlugin.EnableAquariumTest.Value = true;
             buildLog = PluginFixture.Capture(() => World.Wake<ZNetScene>(s => s.m_prefabs.AddRange(prefabs)));
         }
-        return T102.aquariumPrefab;
+        return T102.aquariumPrefab!;
     }
 
     private static GameObject Item(string name, bool withIcon = false)
