@@ -22,6 +22,8 @@ public class AquariumTests
             Assert.Null(ZNetScene.instance.GetPrefab("CF_AquariumTest"));
             ChillFishingPlugin.EnableAquariumTest.Value = true;
             buildLog = PluginFixture.Capture(() => World.Wake<ZNetScene>(s => s.m_prefabs.AddRange(prefabs)));
+            Assert.Same(T102.aquariumPrefab, ZNetScene.instance.GetPrefab("CF_AquariumTest"));
+            Assert.Single(ZNetScene.instance.m_prefabs, p => p.name == "CF_AquariumTest");
         }
         return T102.aquariumPrefab!;
     }
