@@ -148,8 +148,6 @@ namespace UnityEngine
         private readonly Dictionary<string, Color> colors = new Dictionary<string, Color>();
         private readonly Dictionary<string, float> floats = new Dictionary<string, float>();
 
-        public bool isEmpty => colors.Count == 0 && floats.Count == 0;
-
         public void SetColor(string name, Color value) => colors[name] = value;
         public void SetFloat(string name, float value) => floats[name] = value;
         public Color GetColor(string name) => colors.TryGetValue(name, out Color c) ? c : default;
