@@ -10,7 +10,6 @@ using UnityEngine;
 
 public class EffectList
 {
-    public GameObject[] m_effectPrefabs = new GameObject[0];
 }
 
 public class Piece : MonoBehaviour

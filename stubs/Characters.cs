@@ -31,7 +31,6 @@ public class ItemDrop : MonoBehaviour
 
         public class SharedData
         {
-            public string m_name = "";
             public AnimationState m_animationState;
             public Sprite[] m_icons = new Sprite[0];
             public PieceTable m_buildPieces;

@@ -34,8 +34,7 @@ public class BiteAndTuningTests
         ff.m_bait = "FishingBaitForest";
         Assert.Equal(50, Bites(fish, ff, 50));
         ChillFishingPlugin.IgnoreBaitFilter.Value = true;
-        Object.Destroy(fish.gameObject);
-        Object.Destroy(ff.gameObject);
+        PluginFixture.Remove(fish, ff);
     }
 
     [Fact]
@@ -51,8 +50,7 @@ public class BiteAndTuningTests
         FishingFloat plain = Spawn<FishingFloat>("FishingFloat", f => f.m_range = 10f);
         Assert.Equal(10f, plain.m_range);
         ChillFishingPlugin.CatchRangeMultiplier.Value = 1.5f;
-        Object.Destroy(ff.gameObject);
-        Object.Destroy(plain.gameObject);
+        PluginFixture.Remove(ff, plain);
     }
 
     [Fact]
@@ -72,7 +70,7 @@ public class BiteAndTuningTests
         foreach (string m in messages) ff.Message(m, false);
         Assert.Equal(messages, FishingFloat.MessagesShown);
         ChillFishingPlugin.QuietFishingMessages.Value = true;
-        Object.Destroy(ff.gameObject);
+        PluginFixture.Remove(ff);
     }
 
     [Fact]
@@ -95,7 +93,6 @@ public class BiteAndTuningTests
         Assert.Equal(1.8f, wide.m_minDepth, 4);
         Assert.Equal(5.6f, wide.m_maxDepth, 4);
         ChillFishingPlugin.EqualizeBaseHookChance.Value = true;
-        Object.Destroy(narrow.gameObject);
-        Object.Destroy(wide.gameObject);
+        PluginFixture.Remove(narrow, wide);
     }
 }

@@ -42,13 +42,11 @@ public class FightTests
         Assert.Same(near, fish.FindFloat());
         ChillFishingPlugin.LimitBitesPerFloat.Value = true;
 
-        Object.Destroy(near.gameObject);
+        PluginFixture.Remove(near);
         Assert.Equal(2, BiteThrottle.GetCount(near));
         PluginFixture.Frames(25, 0.1f);
         Assert.Equal(0, BiteThrottle.GetCount(near));
-        Object.Destroy(other.gameObject);
-        Object.Destroy(fish.gameObject);
-        Object.Destroy(byOther.gameObject);
+        PluginFixture.Remove(other, fish, byOther);
     }
 
     [Fact]
@@ -74,7 +72,7 @@ public class FightTests
         ChillFishingPlugin.SustainedPullEnabled.Value = false;
         Assert.Equal(0f, Pulls(true), 3);
         ChillFishingPlugin.SustainedPullEnabled.Value = true;
-        Object.Destroy(ff.gameObject);
+        PluginFixture.Remove(ff);
     }
 
     [Fact]
@@ -106,12 +104,11 @@ public class FightTests
 
         Block(player, true);
         PluginFixture.Frames(10, 0.1f);
-        Object.Destroy(fish.gameObject);
+        PluginFixture.Remove(fish);
         PluginFixture.Frames(1, 0.1f);
         Assert.Equal(0f, Tension(ff));
         Player.m_localPlayer = null!;
-        Object.Destroy(player.gameObject);
-        Object.Destroy(ff.gameObject);
+        PluginFixture.Remove(player, ff);
     }
 
     [Fact]
@@ -130,9 +127,7 @@ public class FightTests
         PluginFixture.Frames(10, 0.1f);
         Assert.Equal(0f, Tension(ff));
         Player.m_localPlayer = null!;
-        Object.Destroy(ff.GetCatch().gameObject);
-        Object.Destroy(player.gameObject);
-        Object.Destroy(ff.gameObject);
+        PluginFixture.Remove(ff.GetCatch(), player, ff);
     }
 
     [Fact]
@@ -150,8 +145,7 @@ public class FightTests
         Assert.Equal(15f * 0.76f, ff.m_breakDistance, 4);
         Assert.Equal(1.45f, swamp.m_escapeMin, 4);
         Assert.Equal(2.9f, swamp.m_escapeMax, 4);
-        Object.Destroy(ff.gameObject);
-        Object.Destroy(swamp.gameObject);
+        PluginFixture.Remove(ff, swamp);
     }
 
     [Fact]
@@ -170,6 +164,6 @@ public class FightTests
         unknown.OnHooked(other);
         Assert.Equal(15f, other.m_breakDistance);
         Assert.Equal(1f, unknown.m_escapeMin);
-        foreach (Component c in new Component[] { ff, other, unclassified, unknown }) Object.Destroy(c.gameObject);
+        PluginFixture.Remove(ff, other, unclassified, unknown);
     }
 }

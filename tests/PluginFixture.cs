@@ -80,6 +80,15 @@ public sealed class PluginFixture
         return output.ToString();
     }
 
+    /// <summary>
+    /// Destroys the objects a test made, so later tests see none of them.
+    /// </summary>
+    public static void Remove(params Component[] parts)
+    {
+        foreach (Component part in parts)
+            Object.Destroy(part.gameObject);
+    }
+
     public static void Frames(int count, float dt = 0.02f)
     {
         for (int i = 0; i < count; i++)

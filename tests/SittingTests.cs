@@ -44,7 +44,7 @@ public class SittingTests
     private static void Done(Player player)
     {
         Player.m_localPlayer = null!;
-        Object.Destroy(player.gameObject);
+        PluginFixture.Remove(player);
     }
 
     private static bool Field(Player player, string name) =>
@@ -196,6 +196,6 @@ public class SittingTests
         other.AttachStart(false, false);
         PluginFixture.Frames(20, 0.02f);
         Near(Rest(0), Bone(other, 0).localRotation);
-        Object.Destroy(other.gameObject);
+        PluginFixture.Remove(other);
     }
 }

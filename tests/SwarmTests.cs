@@ -70,8 +70,7 @@ public class SwarmTests(PluginFixture plugin)
         Assert.True(spawned[0] != null);
         Assert.All(spawned.Skip(1), f => Assert.True(f == null));
         ChillFishingPlugin.IndependentSpawnTargetCount.Value = 0;
-        Object.Destroy(spawned[0].gameObject);
-        Object.Destroy(ff.gameObject);
+        PluginFixture.Remove(spawned[0], ff);
     }
 
     [Fact]
@@ -107,7 +106,7 @@ public class SwarmTests(PluginFixture plugin)
         PluginFixture.Frames(50, 0.1f);
         Assert.Empty(NewFish(before));
         ChillFishingPlugin.IndependentSpawnTargetCount.Value = 0;
-        foreach (Component c in crowd.Concat<Component>([crowded, dry, other])) Object.Destroy(c.gameObject);
+        PluginFixture.Remove([.. crowd, crowded, dry, other]);
     }
 
     [Fact]
@@ -150,7 +149,7 @@ public class SwarmTests(PluginFixture plugin)
                 PluginFixture.Frames(25, 0.1f);
             });
             ChillFishingPlugin.IndependentSpawnTargetCount.Value = 0;
-            foreach (Fish f in NewFish(before)) Object.Destroy(f.gameObject);
+            PluginFixture.Remove([.. NewFish(before)]);
             return log;
         }
 
@@ -164,6 +163,6 @@ public class SwarmTests(PluginFixture plugin)
         Assert.Contains("SPAWNED: Fish", loud);
         Assert.Contains("Boss progression unlocked biomes: Meadows, Ocean", loud);
         Catalogue.Remove(fish8);
-        Object.Destroy(ff.gameObject);
+        PluginFixture.Remove(ff);
     }
 }
