@@ -143,8 +143,9 @@ public class Player : Humanoid
     }
 
     /// <summary>
-    /// Takes this frame's input. While seated, any of these inputs stands the player up and
-    /// clears the attack inputs.
+    /// Takes this frame's input. While seated, moving, an attack, secondary attack or block press,
+    /// a held block, a jump or a crouch stands the player up and clears the attack inputs; held
+    /// attack flags on their own do not.
     /// </summary>
     public void SetControls(Vector3 movedir, bool attack, bool attackHold, bool secondaryAttack, bool secondaryAttackHold,
         bool block, bool blockHold, bool jump, bool crouch, bool run = false, bool autoRun = false, bool dodge = false)
@@ -155,7 +156,7 @@ public class Player : Humanoid
         m_secondaryAttackHold = secondaryAttackHold;
         m_blocking = blockHold;
         if ((IsAttached() || m_emote != null) &&
-            (movedir != Vector3.zero || attack || attackHold || secondaryAttack || secondaryAttackHold || block || blockHold || jump || crouch))
+            (movedir != Vector3.zero || attack || secondaryAttack || block || blockHold || jump || crouch))
         {
             StopEmote();
             AttachStop();

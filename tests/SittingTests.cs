@@ -85,7 +85,6 @@ public class SittingTests
     [InlineData("no rod")]
     [InlineData("in bed")]
     [InlineData("doodad")]
-    [InlineData("attack held alone")]
     public void OtherwiseTheAnglerStandsUpAsTheGameDoes(string when)
     {
         Player p = Angler(item: when == "no rod" ? ItemDrop.ItemData.AnimationState.Bow : ItemDrop.ItemData.AnimationState.FishingRod);
@@ -93,8 +92,7 @@ public class SittingTests
         else p.StartEmote("sit");
         if (when == "off") ChillFishingPlugin.KeepSittingWhileFishing.Value = false;
         if (when == "doodad") p.m_doodadController = new Doodad();
-        if (when == "attack held alone") Press(p, attackHold: true);
-        else Press(p, when == "moving" ? Vector3.forward : Vector3.zero, attack: true, jump: when == "jumping", crouch: when == "crouching");
+        Press(p, when == "moving" ? Vector3.forward : Vector3.zero, attack: true, jump: when == "jumping", crouch: when == "crouching");
         Assert.False(p.IsAttached() || p.IsSitting() || p.InBed());
         Assert.False(Field(p, "m_attack") || Field(p, "m_attackHold"));
         ChillFishingPlugin.KeepSittingWhileFishing.Value = true;
@@ -107,10 +105,19 @@ public class SittingTests
         Player p = Angler();
         p.AttachStart(false, false);
         Press(p, attack: true, attackHold: true);
-        PluginFixture.Frames(10, 0.02f);
-        Assert.Equal(0.2f, p.m_attackDrawTime, 3);
-        Assert.True(p.IsAttached());
+        for (int i = 0; i < 10; i++)
+        {
+            Press(p, attackHold: true);
+            PluginFixture.Frames(1, 0.1f);
+        }
+        Assert.Equal(1f, p.m_attackDrawTime, 3);
+        Assert.True(p.IsSitting() && p.IsAttached());
         Assert.False(p.CanMove());
+        p.m_staggering = true;
+        Press(p, attackHold: true);
+        PluginFixture.Frames(1, 0.1f);
+        Assert.Equal(0f, p.m_attackDrawTime);
+        Assert.True(p.IsSitting() && p.IsAttached());
         Done(p);
     }
 
