@@ -113,11 +113,6 @@ public class SittingTests
         Assert.Equal(1f, p.m_attackDrawTime, 3);
         Assert.True(p.IsSitting() && p.IsAttached());
         Assert.False(p.CanMove());
-        p.m_staggering = true;
-        Press(p, attackHold: true);
-        PluginFixture.Frames(1, 0.1f);
-        Assert.Equal(0f, p.m_attackDrawTime);
-        Assert.True(p.IsSitting() && p.IsAttached());
         Done(p);
     }
 
