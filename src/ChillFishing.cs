@@ -264,6 +264,7 @@ namespace ChillFishing
     static class Spawner
     {
         static readonly Dictionary<Fish, float> s_near = new Dictionary<Fish, float>();
+        static readonly Dictionary<Fish, float> s_born = new Dictionary<Fish, float>(); // spawn time, for the age cap
 
         public static void Tick()
         {
@@ -396,6 +397,7 @@ namespace ChillFishing
             if (fish != null)
             {
                 s_near[fish] = Time.time;
+                s_born[fish] = Time.time;
                 if (Mod.SnapDepth.Value) Snap(go, fish, p);
             }
         }
@@ -456,7 +458,7 @@ namespace ChillFishing
                 // "== null" covers both real null AND Unity-destroyed (fake-null) references.
                 if (kv.Key == null) (dead ?? (dead = new List<Fish>())).Add(kv.Key);
             }
-            if (dead != null) foreach (var k in dead) s_near.Remove(k);
+            if (dead != null) foreach (var k in dead) { s_near.Remove(k); s_born.Remove(k); }
         }
 
         static void DespawnIdle()
@@ -469,7 +471,7 @@ namespace ChillFishing
                 var fish = kv.Key;
                 if (fish == null || fish.IsHooked()) continue;
                 var idle = Time.time - kv.Value;
-                if (idle >= idleLimit || idle >= emergencyLimit)
+                if (idle >= idleLimit || Time.time - s_born[fish] >= emergencyLimit)
                 {
                     (dead ?? (dead = new List<Fish>())).Add(fish);
                 }
@@ -478,6 +480,7 @@ namespace ChillFishing
             foreach (var fish in dead)
             {
                 s_near.Remove(fish);
+                s_born.Remove(fish);
                 var nview = fish.GetComponent<ZNetView>();
                 if (nview != null && nview.IsValid() && nview.IsOwner()) nview.Destroy();
             }

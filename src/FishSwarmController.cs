@@ -38,6 +38,10 @@ namespace ChillFishing
         /// </summary>
         private static readonly Dictionary<Fish, float> TrackedFish = new Dictionary<Fish, float>();
         /// <summary>
+        /// The Time.time each fish in TrackedFish was spawned at, which the emergency age cap reads.
+        /// </summary>
+        private static readonly Dictionary<Fish, float> SpawnTimes = new Dictionary<Fish, float>();
+        /// <summary>
         /// Size of the unlocked-biome set when it was last logged; starting at -1 makes the first
         /// check log, and later checks log only when the count changes.
         /// </summary>
@@ -175,13 +179,12 @@ namespace ChillFishing
         {
             string name = prefab.name;
             int count = 0;
-            // Count tracked fish whose object name starts with the prefab name, so
-            // instantiated copies of the prefab are counted as the same species.
+            // Count tracked fish named as the prefab or as its copy, so instantiated copies of the
+            // prefab are counted as the same species.
             foreach (var kvp in TrackedFish)
             {
-                // Because this is a prefix match, a prefab whose name starts another prefab's
-                // name, such as Fish1 and Fish10, also counts the longer one's instances.
-                if (kvp.Key != null && kvp.Key.gameObject.name.StartsWith(name))
+                // A copy's name is the prefab name plus "(Clone)", so Fish1 does not count Fish10.
+                if (kvp.Key != null && (kvp.Key.gameObject.name == name || kvp.Key.gameObject.name.StartsWith(name + "(Clone)")))
                     count++;
             }
             return count;
@@ -297,6 +300,7 @@ namespace ChillFishing
             if (fish != null)
             {
                 TrackedFish[fish] = Time.time;
+                SpawnTimes[fish] = Time.time;
                 if (ChillFishingPlugin.SnapSpawnToDepth.Value)
                     SnapToDepth(instance, fish, spawnPos);
             }
@@ -405,14 +409,15 @@ namespace ChillFishing
             if (dead != null)
             {
                 foreach (Fish f in dead) TrackedFish.Remove(f);
+                foreach (Fish f in dead) SpawnTimes.Remove(f);
             }
         }
 
         /// <summary>
         /// Removes every tracked, unhooked fish whose time since it was last near a bobber reaches
-        /// either limit, then destroys it over the network only if this client owns it. Both
-        /// settings are compared with the same age, so the smaller one decides: with 30 and 120, a
-        /// fish goes after 30 seconds away from all bobbers.
+        /// the idle limit, or whose time since it spawned reaches the age cap, then destroys it
+        /// over the network only if this client owns it: with 30 and 900, a fish goes after 30
+        /// seconds away from all bobbers, or 900 seconds after it spawned even beside one.
         /// </summary>
         private static void DespawnIdle()
         {
@@ -429,7 +434,7 @@ namespace ChillFishing
                 if (fish.IsHooked()) continue;
 
                 float age = Time.time - kvp.Value;
-                if (age >= idleLimit || age >= maxLife)
+                if (age >= idleLimit || Time.time - SpawnTimes[fish] >= maxLife)
                 {
                     toDespawn ??= new List<Fish>();
                     toDespawn.Add(fish);
@@ -443,6 +448,7 @@ namespace ChillFishing
             foreach (Fish f in toDespawn)
             {
                 TrackedFish.Remove(f);
+                SpawnTimes.Remove(f);
                 ZNetView nv = f.GetComponent<ZNetView>();
                 if (nv != null && nv.IsValid() && nv.IsOwner())
                     nv.Destroy();

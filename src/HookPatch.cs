@@ -1,14 +1,18 @@
 using System;
+using System.Runtime.CompilerServices;
 using HarmonyLib;
 using UnityEngine;
 
 namespace ChillFishing
 {
   // Per-species difficulty. A fish's tier is the place of its native biome in Mod.BiomeOrder; a
-  // higher tier shortens the float's m_breakDistance and scales the fish's m_escapeMin/m_escapeMax.
+  // higher tier shortens the float's m_breakDistance and scales the fish's m_escapeMin/m_escapeMax
+  // as they were at its first hook.
   [HarmonyPatch(typeof(Fish), nameof(Fish.OnHooked))]
   internal static class HookPatch
   {
+    static readonly ConditionalWeakTable<Fish, float[]> BaseEscape = new ConditionalWeakTable<Fish, float[]>();
+
     [HarmonyPostfix]
     static void Postfix(Fish __instance, FishingFloat ff)
     {
@@ -26,8 +30,9 @@ namespace ChillFishing
       ff.m_breakDistance *= breakMul;
 
       float escMul = 1f + tier * Mod.EscapeStep.Value;
-      __instance.m_escapeMin *= escMul;
-      __instance.m_escapeMax *= escMul;
+      float[] baseEsc = BaseEscape.GetValue(__instance, f => new[] { f.m_escapeMin, f.m_escapeMax });
+      __instance.m_escapeMin = baseEsc[0] * escMul;
+      __instance.m_escapeMax = baseEsc[1] * escMul;
     }
 
     static int Tier(string instanceName)

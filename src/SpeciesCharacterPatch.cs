@@ -1,10 +1,12 @@
 /*
  * When a fish is hooked, this optionally logs the fish's fight stats. Then, if species character
- * is on, it derives a tier from the first prefab whose name starts the instance's name. It scales
- * both the live bobber's break distance and the fish's escape times in place.
+ * is on, it derives a tier from the first prefab whose name the instance's name is or whose copy it
+ * is. It scales the live bobber's break distance in place, and sets the fish's escape times to the
+ * ones it had when first hooked, scaled, so a fish hooked again is not stretched twice.
  */
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using HarmonyLib;
 using UnityEngine;
 
@@ -21,6 +23,12 @@ namespace ChillFishing
     [HarmonyPatch(typeof(Fish), "OnHooked")]
     internal static class SpeciesCharacterPatch
     {
+        /// <summary>
+        /// Each fish's escape bounds as they were at its first hook, the base that every later
+        /// hook scales again.
+        /// </summary>
+        private static readonly ConditionalWeakTable<Fish, float[]> BaseEscape = new ConditionalWeakTable<Fish, float[]>();
+
         [HarmonyPostfix]
         private static void Postfix(Fish __instance, FishingFloat ff)
         {
@@ -48,8 +56,9 @@ namespace ChillFishing
 
             // Example: a multiplier of 0.25 at tier 3 stretches both escape bounds by 1.75.
             float escapeFactor = 1f + tier * ChillFishingPlugin.EscapeDurationTierMultiplier.Value;
-            __instance.m_escapeMin *= escapeFactor;
-            __instance.m_escapeMax *= escapeFactor;
+            float[] baseEscape = BaseEscape.GetValue(__instance, fish => new[] { fish.m_escapeMin, fish.m_escapeMax });
+            __instance.m_escapeMin = baseEscape[0] * escapeFactor;
+            __instance.m_escapeMax = baseEscape[1] * escapeFactor;
         }
 
         /// <summary>
@@ -61,7 +70,7 @@ namespace ChillFishing
         {
             foreach (KeyValuePair<GameObject, Heightmap.Biome> entry in SpawnSystemFishIndexPatch.PrefabNativeBiome)
             {
-                if (!instanceName.StartsWith(entry.Key.name)) continue;
+                if (instanceName != entry.Key.name && !instanceName.StartsWith(entry.Key.name + "(Clone)")) continue;
 
                 if (entry.Value == Heightmap.Biome.None)
                     return ChillFishingPlugin.BiomeProgressionOrder.Length / 2;

@@ -116,8 +116,9 @@ namespace ChillFishing
             /// </summary>
             private float nextTargetTime;
 
-            private void Awake()
+            private void Start()
             {
+                // Start, not Awake, so the box BuildFish assigns after AddComponent is used.
                 // Starts at a random point in the box with a random yaw about the vertical axis
                 // only.
                 transform.localPosition = PickTarget();
@@ -166,8 +167,12 @@ namespace ChillFishing
                 Quaternion targetRotation = Quaternion.LookRotation(toTarget.normalized, Vector3.up);
                 transform.localRotation = Quaternion.RotateTowards(transform.localRotation, targetRotation, turnSpeed * Time.deltaTime);
                 // Moves along the current heading, not straight at the target, so the path curves
-                // while the heading catches up.
-                transform.localPosition += transform.localRotation * Vector3.forward * (moveSpeed * Time.deltaTime);
+                // while the heading catches up; it slows as the heading turns away from the target
+                // and stops beside or behind it, so a close target is reached instead of circled,
+                // and it never leaves the box.
+                Vector3 heading = transform.localRotation * Vector3.forward;
+                float speed = moveSpeed * Mathf.Clamp01(Vector3.Dot(heading, toTarget.normalized));
+                transform.localPosition = Vector3.Max(-LocalHalfExtents, Vector3.Min(LocalHalfExtents, transform.localPosition + heading * (speed * Time.deltaTime)));
             }
         }
 
@@ -195,6 +200,13 @@ namespace ChillFishing
             {
                 container = GetComponent<Container>();
                 nextCheckTime = Time.time + checkInterval;
+            }
+
+            private void Start()
+            {
+                // By now this copy's water volume has registered itself; keep the tank's own water
+                // out of the global list.
+                WaterVolume.Instances.Remove(GetComponentInChildren<WaterVolume>());
             }
 
             private void Update()
@@ -357,18 +369,19 @@ namespace ChillFishing
             {
                 for (int ix = 0; ix < segmentsX; ix++)
                 {
-                    // Each cell is split along the i1-i2 diagonal; for the first cell with vx 3
-                    // this gives triangles (0,1,3) and (1,4,3).
+                    // Each cell is split along the i1-i2 diagonal, wound clockwise seen from +Y so
+                    // the front faces point up; for the first cell with vx 3 this gives triangles
+                    // (0,3,1) and (1,3,4).
                     int i0 = iz * vx + ix;
                     int i1 = i0 + 1;
                     int i2 = i0 + vx;
                     int i3 = i2 + 1;
                     tris[t++] = i0;
-                    tris[t++] = i1;
                     tris[t++] = i2;
                     tris[t++] = i1;
+                    tris[t++] = i1;
+                    tris[t++] = i2;
                     tris[t++] = i3;
-                    tris[t++] = i2;
                 }
             }
 
@@ -760,7 +773,8 @@ namespace ChillFishing
             waterVolume.m_surfaceOffset = 0f;
 
             // the volume registers itself on enable; keep the tank's own water
-            // out of the global list.
+            // out of the global list (each placed copy's is taken out in
+            // AquariumContainerContent.Start).
             WaterVolume.Instances.Remove(waterVolume);
 
             // Stored last so the content component on each copy can size the fish box from these
@@ -863,14 +877,18 @@ namespace ChillFishing
         }
 
         /// <summary>
-        /// Builds the piece once as an object kept across scene loads, adds its geometry and game
-        /// components, then adds it to the scene's prefab list and name-hash table so it can be
-        /// found by name.
+        /// Builds the piece once as an object kept across scene loads under an inactive holder, so
+        /// it is neither shown nor run in the world while its copies are, adds its geometry and
+        /// game components, then adds it to the scene's prefab list and name-hash table so it can
+        /// be found by name.
         /// </summary>
         public static void BuildGeometryAndRegister(ZNetScene scene)
         {
+            GameObject holder = new GameObject("CF_AquariumPrefabHolder");
+            holder.SetActive(false);
+            UnityEngine.Object.DontDestroyOnLoad(holder);
             GameObject container = new GameObject("CF_AquariumTest");
-            UnityEngine.Object.DontDestroyOnLoad(container);
+            container.transform.SetParent(holder.transform, false);
 
             // Long walls are 3 wide, 1.35 tall and 0.225 thick, centred at half their height,
             // 0.675; the short walls at x = ±1.4625 are turned 90 degrees to close the ends.

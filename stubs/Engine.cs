@@ -51,7 +51,7 @@ namespace UnityEngine
 
         private static GameObject CloneTree(GameObject source, Dictionary<Object, Object> map)
         {
-            var copy = new GameObject(source.name) { asset = true };
+            var copy = new GameObject(source.name) { asset = true, active = source.active };
             map[source] = copy;
             map[source.transform] = copy.transform;
             copy.transform.localPosition = source.transform.localPosition;
@@ -119,6 +119,10 @@ namespace UnityEngine
         /// A prefab kept out of the scene: its components are neither woken nor updated.
         /// </summary>
         internal bool asset;
+        /// <summary>
+        /// An inactive object, and all below it, is out of the scene as a prefab is.
+        /// </summary>
+        internal bool active = true;
 
         public Transform transform { get; }
 
@@ -133,7 +137,14 @@ namespace UnityEngine
             components.Add(transform);
         }
 
-        internal bool InScene => !asset && (transform.parent == null || transform.parent.gameObject.InScene);
+        internal bool InScene => active && !asset && (transform.parent == null || transform.parent.gameObject.InScene);
+
+        public void SetActive(bool value)
+        {
+            active = value;
+            if (InScene)
+                Engine.WakeTree(this);
+        }
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
@@ -167,6 +178,7 @@ namespace UnityEngine
     public class Component : Object
     {
         internal bool woken;
+        internal bool started;
 
         public GameObject gameObject { get; internal set; }
 
@@ -275,6 +287,8 @@ namespace UnityEngine
 
         internal static void WakeTree(GameObject go)
         {
+            if (!go.InScene)
+                return;
             foreach (Component component in go.components.ToArray())
                 Wake(component);
             foreach (Transform child in go.transform)
@@ -290,14 +304,20 @@ namespace UnityEngine
         }
 
         /// <summary>
-        /// One frame: time advances by dt, then every live scene component gets Update and then
-        /// LateUpdate.
+        /// One frame: time advances by dt, then every live scene component gets Start if it has not
+        /// yet, then Update and then LateUpdate.
         /// </summary>
         public static void Step(float dt)
         {
             Time.Advance(dt);
             Live.RemoveAll(c => c.destroyed);
             Component[] frame = Live.Where(c => c.woken && c.gameObject.InScene).ToArray();
+            foreach (Component component in frame)
+                if (!component.started && !component.destroyed)
+                {
+                    component.started = true;
+                    Send(component, "Start");
+                }
             foreach (Component component in frame)
                 if (!component.destroyed) Send(component, "Update");
             foreach (Component component in frame)

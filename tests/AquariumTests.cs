@@ -76,6 +76,8 @@ public class AquariumTests
         Assert.Equal(0.825f, volume.m_forceDepth, 4);
         Assert.Equal(new Vector3(3f, 1.35f, 1.5f), aquarium.GetComponent<BoxCollider>().size);
         Assert.True(aquarium.GetComponent<ZNetView>().m_persistent);
+        // The prefab itself stays out of the world: its container never wakes to be opened.
+        Assert.Null(aquarium.GetComponent<Container>().GetInventory());
 
         Piece piece = aquarium.GetComponent<Piece>();
         Assert.Equal(("$chillfishing_aquarium", "$chillfishing_aquarium_desc", Piece.PieceCategory.Misc), (piece.m_name, piece.m_description, piece.m_category));
@@ -156,6 +158,20 @@ public class AquariumTests
         inventory.GetAllItems().Clear();
         PluginFixture.Frames(26, 0.02f);
         Assert.Null(water.Find("AquariumFish"));
+
+        // A fish that nearly fills the tank starts and stays in its small swim box, (0.1175, 0.0525,
+        // 0.02), so it never pokes through the walls.
+        World.Fish1.transform.localScale = new Vector3(8f, 8f, 8f);
+        inventory.AddItem(perch);
+        PluginFixture.Frames(26, 0.02f);
+        World.Fish1.transform.localScale = Vector3.one;
+        fish = water.Find("AquariumFish");
+        for (int frame = 0; frame < 400; frame++)
+        {
+            PluginFixture.Frames(1, 0.05f);
+            Vector3 p = fish.localPosition;
+            Assert.True(Math.Abs(p.x) <= 0.1176f && Math.Abs(p.y) <= 0.0526f && Math.Abs(p.z) <= 0.0201f, p.ToString());
+        }
         Object.Destroy(placed);
     }
 }

@@ -145,7 +145,13 @@ public class FightTests
         Assert.Equal(15f * 0.76f, ff.m_breakDistance, 4);
         Assert.Equal(1.45f, swamp.m_escapeMin, 4);
         Assert.Equal(2.9f, swamp.m_escapeMax, 4);
-        PluginFixture.Remove(ff, swamp);
+
+        // The line breaks, the fish gets away and a later cast hooks it again.
+        PluginFixture.Remove(ff);
+        FishingFloat next = World.Float(new Vector3(100f, World.WaterLevel, 200f));
+        swamp.OnHooked(next);
+        Assert.Equal((1.45f, 2.9f), (MathF.Round(swamp.m_escapeMin, 4), MathF.Round(swamp.m_escapeMax, 4)));
+        PluginFixture.Remove(next, swamp);
     }
 
     [Fact]
