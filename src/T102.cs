@@ -773,7 +773,8 @@ namespace ChillFishing
             waterVolume.m_surfaceOffset = 0f;
 
             // the volume registers itself on enable; keep the tank's own water
-            // out of the global list (each placed copy's is taken out in
+            // out of the global list (the prefab's is never enabled under its
+            // inactive holder; each placed copy's is taken out in
             // AquariumContainerContent.Start).
             WaterVolume.Instances.Remove(waterVolume);
 
