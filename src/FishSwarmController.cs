@@ -408,8 +408,7 @@ namespace ChillFishing
             }
             if (dead != null)
             {
-                foreach (Fish f in dead) TrackedFish.Remove(f);
-                foreach (Fish f in dead) SpawnTimes.Remove(f);
+                foreach (Fish f in dead) { TrackedFish.Remove(f); SpawnTimes.Remove(f); }
             }
         }
 

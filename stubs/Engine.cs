@@ -142,8 +142,7 @@ namespace UnityEngine
         public void SetActive(bool value)
         {
             active = value;
-            if (InScene)
-                Engine.WakeTree(this);
+            Engine.WakeTree(this);
         }
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
