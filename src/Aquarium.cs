@@ -14,9 +14,9 @@ namespace ChillFishing
     {
       if (!ChillFishingPlugin.EnableAquariumTest.Value)
         return;
-      if (T102.aquariumPrefab != null)
+      if (AquariumBuilder.aquariumPrefab != null)
         return; // already built
-      try { T102.BuildGeometryAndRegister(__instance); }
+      try { AquariumBuilder.BuildGeometryAndRegister(__instance); }
       catch (Exception e) { ZLog.LogError("[ChillFishing] Aquarium build failed (geometry stage): " + e); }
     }
   }
@@ -54,15 +54,15 @@ namespace ChillFishing
     {
       if (!ChillFishingPlugin.EnableAquariumTest.Value)
         return;
-      if (T102.aquariumPrefab == null)
+      if (AquariumBuilder.aquariumPrefab == null)
         return; // geometry didn't build, don't add a recipe without its prefab
-      if (T102.registered)
+      if (AquariumBuilder.registered)
         return; // ObjectDB.Awake can run more than once
       try
       {
-        T102.ApplyRecipeAndRegisterInHammer(__instance);
+        AquariumBuilder.ApplyRecipeAndRegisterInHammer(__instance);
         LangPatch.Apply(Localization.instance, Localization.instance.GetSelectedLanguage());
-        T102.registered = true;
+        AquariumBuilder.registered = true;
       }
       catch (Exception e) { ZLog.LogError("[ChillFishing] Aquarium build failed (recipe/hammer stage): " + e); }
     }

@@ -1,6 +1,7 @@
 /*
  * After the scene registry wakes, this builds the aquarium geometry once when the test setting is
- * on; a non-null T102.aquariumPrefab skips it, and a failure is logged rather than thrown.
+ * on; a non-null AquariumBuilder.aquariumPrefab skips it, and a failure is logged rather than
+ * thrown.
  */
 using System;
 using HarmonyLib;
@@ -19,13 +20,13 @@ internal static class AquariumGeometryPatch
             return;
         }
         
-        if (T102.aquariumPrefab != null)
+        if (AquariumBuilder.aquariumPrefab != null)
         {
             return;
         }
         try
         {
-            T102.BuildGeometryAndRegister(__instance);
+            AquariumBuilder.BuildGeometryAndRegister(__instance);
         }
         catch (Exception ex)
         {

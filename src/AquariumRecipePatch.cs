@@ -1,6 +1,6 @@
 /*
  * After the item database wakes, this adds the aquarium recipe and hammer entry only if geometry
- * set T102.aquariumPrefab and T102.registered is still false.
+ * set AquariumBuilder.aquariumPrefab and AquariumBuilder.registered is still false.
  */
 using System;
 using HarmonyLib;
@@ -19,20 +19,20 @@ internal static class AquariumRecipePatch
             return;
         }
         
-        if (T102.aquariumPrefab == null)
+        if (AquariumBuilder.aquariumPrefab == null)
         {
             return;
         }
-        if (T102.registered)
+        if (AquariumBuilder.registered)
         {
             return;
         }
         try
         {
-            T102.ApplyRecipeAndRegisterInHammer(__instance);
+            AquariumBuilder.ApplyRecipeAndRegisterInHammer(__instance);
             // Set only after success, so a throw leaves it false and the next ObjectDB Awake
             // retries.
-            T102.registered = true;
+            AquariumBuilder.registered = true;
         }
         catch (Exception ex)
         {

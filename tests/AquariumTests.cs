@@ -14,7 +14,7 @@ public class AquariumTests
     /// </summary>
     private static GameObject Built()
     {
-        if (T102.aquariumPrefab == null)
+        if (AquariumBuilder.aquariumPrefab == null)
         {
             var prefabs = World.ScenePrefabs.Where(p => p.name != "stone_wall_1x1").ToList();
             ChillFishingPlugin.EnableAquariumTest.Value = false;
@@ -22,10 +22,10 @@ public class AquariumTests
             Assert.Null(ZNetScene.instance.GetPrefab("CF_AquariumTest"));
             ChillFishingPlugin.EnableAquariumTest.Value = true;
             buildLog = PluginFixture.Capture(() => World.Wake<ZNetScene>(s => s.m_prefabs.AddRange(prefabs)));
-            Assert.Same(T102.aquariumPrefab, ZNetScene.instance.GetPrefab("CF_AquariumTest"));
+            Assert.Same(AquariumBuilder.aquariumPrefab, ZNetScene.instance.GetPrefab("CF_AquariumTest"));
             Assert.Single(ZNetScene.instance.m_prefabs, p => p.name == "CF_AquariumTest");
         }
-        return T102.aquariumPrefab!;
+        return AquariumBuilder.aquariumPrefab!;
     }
 
     private static GameObject Item(string name, bool withIcon = false)
@@ -51,7 +51,7 @@ public class AquariumTests
     {
         GameObject aquarium = Built();
         World.Wake<ZNetScene>(s => s.m_prefabs.AddRange(World.ScenePrefabs));
-        Assert.Same(aquarium, T102.aquariumPrefab);
+        Assert.Same(aquarium, AquariumBuilder.aquariumPrefab);
         Assert.Contains("source prefab 'stone_wall_1x1' not found, skipping panel", buildLog);
         Assert.Contains("Aquarium geometry built and registered as a findable prefab.", buildLog);
 
@@ -99,7 +99,7 @@ public class AquariumTests
         Assert.Equal("Crystal_icon", piece.m_icon.name);
 
         var (db, otherHammer) = ObjectDb(withCrystal: false);
-        string log = PluginFixture.Capture(() => T102.ApplyRecipeAndRegisterInHammer(db.GetComponent<ObjectDB>()));
+        string log = PluginFixture.Capture(() => AquariumBuilder.ApplyRecipeAndRegisterInHammer(db.GetComponent<ObjectDB>()));
         Assert.Contains("'Crystal' item prefab still not found", log);
         Assert.Equal(["CF_AquariumTest"], otherHammer.m_pieces.Select(p => p.name));
     }

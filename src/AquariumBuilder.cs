@@ -16,7 +16,7 @@ using UnityEngine.Rendering;
 
 namespace ChillFishing
 {
-    internal static class T102
+    internal static class AquariumBuilder
     {
         /// <summary>
         /// Set only at the end of BuildGeometryAndRegister; ApplyRecipeAndRegisterInHammer reads it
