@@ -29,7 +29,7 @@ namespace ChillFishing
         /// Used in BuildSidePanel as the source of panel materials, and in BuildWater as the
         /// fallback material source when the barber water material is not found.
         /// </summary>
-        private const string prefabName = "crystal_wall_1x1";
+        private const string crystalWallPrefabName = "crystal_wall_1x1";
         /// <summary>
         /// Grid resolution for every water face and the surface: 24 segments give 25 x 25 = 625
         /// vertices and 24 x 24 x 6 = 3456 triangle indices per quad.
@@ -331,7 +331,7 @@ namespace ChillFishing
         /// Builds a flat grid in the local XZ plane centred on the origin, with all normals +Y, UVs
         /// running 0 to 1 across the grid and white vertex colours; callers rotate it into place.
         /// </summary>
-        private static Mesh BuildVerticalQuad(float width, float depth, int segmentsX, int segmentsZ)
+        private static Mesh BuildFlatGrid(float width, float depth, int segmentsX, int segmentsZ)
         {
             // Clamping to one segment means a zero or negative count still produces a single quad.
             segmentsX = Mathf.Max(1, segmentsX);
@@ -413,7 +413,7 @@ namespace ChillFishing
             MeshFilter filter = faceGo.AddComponent<MeshFilter>();
             // segments is used in both directions, so every face has the same cell count whatever
             // its size.
-            Mesh mesh = BuildVerticalQuad(faceWidth, faceHeight, segments, segments);
+            Mesh mesh = BuildFlatGrid(faceWidth, faceHeight, segments, segments);
             AddMirroredBackfaceTriangles(mesh);
             filter.sharedMesh = mesh;
 
@@ -644,8 +644,8 @@ namespace ChillFishing
             // per-side visuals default to the original stone materials; the
             // crystal wall material overrides them when it can be found.
             UnityEngine.Material[] visualMaterials = sourceRenderer.sharedMaterials;
-            // prefabName here is the crystal wall constant, looked up again for each panel.
-            GameObject crystalSource = scene.GetPrefab(prefabName);
+            // The crystal wall prefab is looked up again for each panel.
+            GameObject crystalSource = scene.GetPrefab(crystalWallPrefabName);
             MeshRenderer crystalRenderer = crystalSource != null ? crystalSource.GetComponentInChildren<MeshRenderer>() : null;
             if (crystalRenderer != null && crystalRenderer.sharedMaterials.Length > 0)
             {
@@ -653,7 +653,7 @@ namespace ChillFishing
             }
             else
             {
-                ZLog.LogWarning($"[ChillFishing] Aquarium: crystal material prefab '{prefabName}' not found or has no material -- keeping stone material for now.");
+                ZLog.LogWarning($"[ChillFishing] Aquarium: crystal material prefab '{crystalWallPrefabName}' not found or has no material -- keeping stone material for now.");
             }
 
             MeshRenderer renderer = panel.AddComponent<MeshRenderer>();
@@ -707,7 +707,7 @@ namespace ChillFishing
             UnityEngine.Material barberWaterMat = GetMaterialByNameFromPrefab(scene, barberPrefabName, waterMaterialKeyword);
             UnityEngine.Material[] faceMats = barberWaterMat != null
                 ? new UnityEngine.Material[] { barberWaterMat }
-                : ResolvePanelMaterials(scene, prefabName);
+                : ResolvePanelMaterials(scene, crystalWallPrefabName);
 
             GameObject bodyInstance = new GameObject("WaterBody");
             bodyInstance.transform.SetParent(waterRoot.transform, false);
@@ -741,12 +741,12 @@ namespace ChillFishing
 
             MeshFilter surfaceFilter = surfaceGo.AddComponent<MeshFilter>();
             // The surface grid gets no mirrored triangles, unlike the shell faces.
-            surfaceFilter.sharedMesh = BuildVerticalQuad(innerWidthX, innerDepthZ, meshSegments, meshSegments);
+            surfaceFilter.sharedMesh = BuildFlatGrid(innerWidthX, innerDepthZ, meshSegments, meshSegments);
 
             MeshRenderer surfaceRenderer = surfaceGo.AddComponent<MeshRenderer>();
             UnityEngine.Material[] waterMaterials = barberWaterMat != null
                 ? new UnityEngine.Material[] { barberWaterMat }
-                : ResolvePanelMaterials(scene, prefabName);
+                : ResolvePanelMaterials(scene, crystalWallPrefabName);
             if (waterMaterials != null)
             {
                 surfaceRenderer.sharedMaterials = waterMaterials;
