@@ -149,9 +149,9 @@ internal class SitRodPoseFixer : MonoBehaviour
         var array = new Quaternion[SitPoseA.Length];
         for (var i = 0; i < array.Length; i++)
         {
-            var arg = Quaternion.Euler(SitPoseA[i].x, SitPoseA[i].y, SitPoseA[i].z);
-            var arg2 = Quaternion.Euler(SitPoseB[i].x, SitPoseB[i].y, SitPoseB[i].z);
-            array[i] = Quaternion.Slerp(arg, arg2, 0.5f);
+            var poseA = Quaternion.Euler(SitPoseA[i].x, SitPoseA[i].y, SitPoseA[i].z);
+            var poseB = Quaternion.Euler(SitPoseB[i].x, SitPoseB[i].y, SitPoseB[i].z);
+            array[i] = Quaternion.Slerp(poseA, poseB, 0.5f);
         }
 
         return array;
@@ -162,9 +162,9 @@ internal class SitRodPoseFixer : MonoBehaviour
         var array = new Quaternion[ArmBoneNames.Length];
         for (var i = 0; i < array.Length; i++)
         {
-            var lhs = Quaternion.Euler(PullPoseStart[i * 3], PullPoseStart[i * 3 + 1], PullPoseStart[i * 3 + 2]);
-            var rhs = Quaternion.Euler(PullPoseEnd[i * 3], PullPoseEnd[i * 3 + 1], PullPoseEnd[i * 3 + 2]);
-            array[i] = Quaternion.Inverse(lhs) * rhs;
+            var start = Quaternion.Euler(PullPoseStart[i * 3], PullPoseStart[i * 3 + 1], PullPoseStart[i * 3 + 2]);
+            var end = Quaternion.Euler(PullPoseEnd[i * 3], PullPoseEnd[i * 3 + 1], PullPoseEnd[i * 3 + 2]);
+            array[i] = Quaternion.Inverse(start) * end;
         }
 
         return array;
@@ -179,18 +179,18 @@ internal class SitRodPoseFixer : MonoBehaviour
     {
         // LateUpdate runs after the animator has written this frame's pose, so these writes
         // replace it.
-        if ((Object)player == (Object)null || (Object)player != (Object)Player.m_localPlayer)
+        if (player == null || player != Player.m_localPlayer)
             return;
         var isValid = ChillFishingPlugin.FixSitRodPose.Value && IsSittingWithRod(player);
         if (isValid)
         {
-            var flag = player.IsAttachedToShip();
-            sitOffsets = flag ? SitOffsetsShip : SitOffsetsGround;
-            pullOffsets = flag ? PullOffsetsShip : PullOffsetsGround;
+            var onShip = player.IsAttachedToShip();
+            sitOffsets = onShip ? SitOffsetsShip : SitOffsetsGround;
+            pullOffsets = onShip ? PullOffsetsShip : PullOffsetsGround;
         }
 
         // Full in 0.3 s: at 60 fps each frame adds about 0.0167 / 0.3 ≈ 0.056.
-        blend = Mathf.MoveTowards(blend, isValid ? 1f : 0f, Time.deltaTime / 0.3f);
+        blend = Mathf.MoveTowards(blend, isValid ? 1f : 0f, Time.deltaTime / BlendInDuration);
         // A failed bone lookup leaves bones null and is retried next frame.
         if (blend <= 0f || bones == null && !TryResolveBones())
             return;
@@ -198,20 +198,20 @@ internal class SitRodPoseFixer : MonoBehaviour
         // A pull starting from rest sets the phase to 16/21 ≈ 0.762, which lands on PullCurve[16]
         // = 0, so reeling starts with no delta.
         if (isPulling && pullBlend <= 0f)
-            pullPhase = 16f / (float)PullCurve.Length;
-        pullBlend = Mathf.MoveTowards(pullBlend, isPulling ? 1f : 0f, Time.deltaTime / 0.25f);
-        // Wraps every 2.12 s; for example, phase 0.5 gives num 10.5, index 10, t 0.5, curve
+            pullPhase = (float)PullStartFrame / PullCurve.Length;
+        pullBlend = Mathf.MoveTowards(pullBlend, isPulling ? 1f : 0f, Time.deltaTime / PullBlendDuration);
+        // Wraps every 2.12 s; for example, phase 0.5 gives curvePos 10.5, index 10, t 0.5, curve
         // lerp(0.393, 0.284) ≈ 0.339, then times pullBlend.
-        pullPhase = (pullPhase + Time.deltaTime / 2.12f) % 1f;
-        var num = pullPhase * (float)PullCurve.Length;
-        var num2 = Mathf.FloorToInt(num) % PullCurve.Length;
-        var t = num - Mathf.Floor(num);
-        var num3 = Mathf.Lerp(PullCurve[num2], PullCurve[(num2 + 1) % PullCurve.Length], t) * pullBlend;
+        pullPhase = (pullPhase + Time.deltaTime / PullCycleDuration) % 1f;
+        var curvePos = pullPhase * PullCurve.Length;
+        var index = Mathf.FloorToInt(curvePos) % PullCurve.Length;
+        var t = curvePos - Mathf.Floor(curvePos);
+        var pullWeight = Mathf.Lerp(PullCurve[index], PullCurve[(index + 1) % PullCurve.Length], t) * pullBlend;
         for (var i = 0; i < bones.Length; i++)
         {
             var rotation = SitPoseRotations[i];
-            if (num3 > 0f)
-                rotation *= Quaternion.Slerp(Quaternion.identity, PullDeltaRotations[i], PullBoneWeights[i] * num3);
+            if (pullWeight > 0f)
+                rotation *= Quaternion.Slerp(Quaternion.identity, PullDeltaRotations[i], PullBoneWeights[i] * pullWeight);
             // At blend 1 the animated rotation is fully replaced; lower values mix the two
             // smoothly.
             bones[i].localRotation = Quaternion.Slerp(bones[i].localRotation, rotation, blend);
@@ -223,35 +223,33 @@ internal class SitRodPoseFixer : MonoBehaviour
             ApplyOffset(j, sitOffsets[j], blend);
         // Scaled by both weights, so pull offsets vanish when either the sit pose or the reel is
         // faded out.
-        var num4 = blend * num3;
-        if (!(num4 > 0f))
+        var pullOffsetWeight = blend * pullWeight;
+        if (!(pullOffsetWeight > 0f))
             return;
         for (var k = 0; k < pullOffsets.Length; k++)
-            ApplyOffset(k, pullOffsets[k], num4);
+            ApplyOffset(k, pullOffsets[k], pullOffsetWeight);
     }
 
     private void ApplyOffset(int k, Vector3 v, float w)
     {
         if (v == Vector3.zero)
             return;
-        var transform = base.transform;
-        var rotation = Quaternion.AngleAxis(v.y * w, transform.up) * Quaternion.AngleAxis(0f - v.x * w, transform.right);
-        var vector = bones[AxisToIndices[k]].position - bones[AxisFromIndices[k]].position;
+        var rotation = Quaternion.AngleAxis(v.y * w, transform.up) * Quaternion.AngleAxis(-v.x * w, transform.right);
+        var axis = bones[AxisToIndices[k]].position - bones[AxisFromIndices[k]].position;
         // The twist is skipped when the two bones coincide, since a near-zero vector has no
         // direction to normalize.
-        if (vector.sqrMagnitude > 1E-08f)
-            rotation = Quaternion.AngleAxis(v.z * w, vector.normalized) * rotation;
-        var transform2 = bones[OffsetBoneIndices[k]];
+        if (axis.sqrMagnitude > 1E-08f)
+            rotation = Quaternion.AngleAxis(v.z * w, axis.normalized) * rotation;
+        var bone = bones[OffsetBoneIndices[k]];
         // Pre-multiplying applies the nudge in world space on top of the bone's current world
         // rotation.
-        var rotation2 = rotation * transform2.rotation;
-        transform2.rotation = rotation2;
+        bone.rotation = rotation * bone.rotation;
     }
 
     private static bool IsSittingWithRod(Player p)
     {
-        return ((Character)p).IsSitting() && ((Character)p).IsAttached() && !((Character)p).InBed() &&
-               p.GetDoodadController() == null && !((Character)p).InAttack() && KeepSittingPatch.IsHoldingFishingRod(p);
+        return p.IsSitting() && p.IsAttached() && !p.InBed() &&
+               p.GetDoodadController() == null && !p.InAttack() && KeepSittingPatch.IsHoldingFishingRod(p);
     }
 
     private bool TryResolveBones()
@@ -259,13 +257,13 @@ internal class SitRodPoseFixer : MonoBehaviour
         // All eight bones must be found; a partial result is dropped, so bones is either null or
         // complete.
         var animator = AnimatorField?.GetValue(player) as Animator;
-        if ((Object)animator == (Object)null)
+        if (animator == null)
             return false;
         var array = new Transform[ArmBoneNames.Length];
         for (var i = 0; i < ArmBoneNames.Length; i++)
         {
-            array[i] = FindChild(((Component)animator).transform, ArmBoneNames[i]);
-            if ((Object)array[i] == (Object)null)
+            array[i] = FindChild(animator.transform, ArmBoneNames[i]);
+            if (array[i] == null)
                 return false;
         }
 
@@ -279,11 +277,11 @@ internal class SitRodPoseFixer : MonoBehaviour
         // child.
         foreach (Transform item in t)
         {
-            if (((Object)item).name == name)
+            if (item.name == name)
                 return item;
-            var transform = FindChild(item, name);
-            if ((Object)transform != (Object)null)
-                return transform;
+            var found = FindChild(item, name);
+            if (found != null)
+                return found;
         }
 
         return null;
