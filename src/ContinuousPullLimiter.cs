@@ -25,7 +25,7 @@ namespace ChillFishing
         /// Looked up once; if the method is not found, Tick does nothing.
         /// </summary>
         private static readonly MethodInfo EscapeMethod =
-            AccessTools.Method(typeof(Fish), "Escape", null, null);
+            AccessTools.Method(typeof(Fish), "Escape");
 
         public static void Tick()
         {
@@ -54,8 +54,7 @@ namespace ChillFishing
 
                 bool blocking = Player.m_localPlayer.IsBlocking();
 
-                float tension;
-                PullTension.TryGetValue(ff, out tension);
+                PullTension.TryGetValue(ff, out float tension);
                 // Example: with a max of 10 and decay 0.5, blocking for 8 seconds and then
                 // releasing for 4 leaves 8 - 2 = 6.
                 tension += blocking ? dt : -dt * decayRate;

@@ -593,10 +593,9 @@ namespace ChillFishing
                 // assigns by key.
                 if (SpawnSystemFishIndexPatch.PrefabNativeBiome.ContainsKey(go)) continue;
 
-                Heightmap.Biome treated;
                 // Prefabs named in ManualNativeBiome get that biome. Every other unlisted fish
                 // gets None, which marks it as having no known biome.
-                treated = ManualNativeBiome.TryGetValue(go.name, out var manual) ? manual : Heightmap.Biome.None;
+                Heightmap.Biome treated = ManualNativeBiome.TryGetValue(go.name, out var manual) ? manual : Heightmap.Biome.None;
                 SpawnSystemFishIndexPatch.PrefabNativeBiome[go] = treated;
 
                 unlisted.Add($"{go.name}({treated})");
