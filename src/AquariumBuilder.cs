@@ -772,12 +772,6 @@ namespace ChillFishing
             waterVolume.m_forceDepth = waterHeight;
             waterVolume.m_surfaceOffset = 0f;
 
-            // the volume registers itself on enable; keep the tank's own water
-            // out of the global list (the prefab's is never enabled under its
-            // inactive holder; each placed copy's is taken out in
-            // AquariumContainerContent.Start).
-            WaterVolume.Instances.Remove(waterVolume);
-
             // Stored last so the content component on each copy can size the fish box from these
             // values.
             AquariumWaterInfo info = waterRoot.AddComponent<AquariumWaterInfo>();
